@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace com.ALTELIO.VendorDeviceManagerApp
+{
+    public partial class LScan : Application
+    {
+    }
+}
