@@ -32,6 +32,7 @@ namespace TPAPI.NetWrapper
 
         TPAPI_DFC_TOOMANYFINGERS = 8011, // Too many finger requested for DFC
         TPAPI_DFC_NONPERMISSABLE_FINGER_COMBINATION = 8012, // Permissible finger combination is invalid
+        TPAPI_ERROR_NO_FREE_DEVICES = 8013, // No device is free to open
     }
 #region TpApi_DeviceWrapper
     public class TpApiDevice
@@ -124,7 +125,8 @@ namespace TPAPI.NetWrapper
             /// two compare equal.
             /// </summary>
             CTYPE_SLAP_LPALM = 19,
-            CTYPE_SLAP_RPALM = 20
+            CTYPE_SLAP_RPALM = 20,
+            CT_Direct // Direct capture of the whole platen, as calibration takes it
         };
 
         public enum eUIType : int

@@ -55,7 +55,7 @@ namespace TPAPI.NetWrapper
             // count reported back.
             s_regDevInfo[] deviceList = new s_regDevInfo[devCnt];
             ret = (TpApiError)TP_GetDeviceList(ref devCnt, deviceList);
-            if (ret == TpApiError.TP_ERR_SUCCESS)
+            if (ret == TpApiError.TPAPI_NOERROR)
             {
                 // The result array is replaced only on success; otherwise the caller's array is
                 // left untouched.

@@ -222,7 +222,7 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
             TraceLogger.Log(string.Format("DEVICE ARRIVAL      rsp rcvd  ReqId: {0} {1}"
                     , deviceManagerEventResponse.RequestId.Substring(0, 8)
                     , deviceManagerEventResponse.Return.FailureReason)
-                    , _TraceCategoryName, Commands.DeviceRemoval.ToString());
+                    , _TraceCategoryName, Commands.DeviceArrival.ToString());
 
             if (deviceManagerEventResponse.Return.Value == ReturnValueCode.Failure)
                 _IsConnectedToDeviceManager = false;
@@ -233,7 +233,7 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
             TraceLogger.Log(string.Format("DEVICE REMOVAL      rsp rcvd  ReqId: {0} {1}"
                     , deviceManagerEventResponse.RequestId.Substring(0, 8)
                     , deviceManagerEventResponse.Return.FailureReason)
-                    , _TraceCategoryName, Commands.DeviceArrival.ToString());
+                    , _TraceCategoryName, Commands.DeviceRemoval.ToString());
 
             if (deviceManagerEventResponse.Return.Value == ReturnValueCode.Failure)
                 _IsConnectedToDeviceManager = false;

@@ -151,12 +151,12 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
             TpApiError tpApiErr;
 
             tpApiErr = tpApi.TpApi_GetDeviceList(ref devCnt, ref devList);
-            if (tpApiErr == TpApiError.TPAPI_ERROR_NONE)
+            if (tpApiErr == TpApiError.TPAPI_NOERROR)
             {
                 if (devCnt == 1)
                 {
                     tpApiErr = devList[0].OpenDevice();
-                    if (tpApiErr == TpApiError.TPAPI_ERROR_NONE)
+                    if (tpApiErr == TpApiError.TPAPI_NOERROR)
                     {
                         // Note - only supporting one device at this time
                         tpDev = devList[0];
@@ -332,7 +332,7 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
 
         private void btnCalibrate_Click(object sender, RoutedEventArgs e)
         {
-            TpApiError tpApiErr = TpApiError.TPAPI_ERROR_NONE;
+            TpApiError tpApiErr = TpApiError.TPAPI_NOERROR;
             // Starts at OK so that a failure before the prompt is still reported through the error
             // branch below.
             MessageBoxResult msgBoxResult = MessageBoxResult.OK;
@@ -343,11 +343,11 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
 
             TpApi tpApi = new TpApi();
             tpApiErr = tpApi.TpApi_InitializeApi();
-            if (tpApiErr == TpApiError.TPAPI_ERROR_NONE)
+            if (tpApiErr == TpApiError.TPAPI_NOERROR)
             {
                 TpApiDevice tpDevice = null;
                 tpApiErr = OpenDevice(tpApi, ref tpDevice);
-                if (tpApiErr == TpApiError.TPAPI_ERROR_NONE)
+                if (tpApiErr == TpApiError.TPAPI_NOERROR)
                 {
                     msgBoxResult = System.Windows.MessageBox.Show("Thoroughly clean and cover the scanner platen.   ", "Capture Reference Images", MessageBoxButton.OKCancel, MessageBoxImage.Asterisk);
                     if (msgBoxResult == MessageBoxResult.OK)
@@ -373,7 +373,7 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
             // On Cancel, the "Operation Aborted" status is left as it is.
             if (msgBoxResult == MessageBoxResult.OK)
             {
-                if (tpApiErr == TpApiError.TPAPI_ERROR_NONE)
+                if (tpApiErr == TpApiError.TPAPI_NOERROR)
                 {
                     lblStatus.Content = "Operation Successful";
                 }
@@ -391,7 +391,7 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
 
         private void btnReset_Click(object sender, RoutedEventArgs e)
         {
-            TpApiError tpApiErr = TpApiError.TPAPI_ERROR_NONE;
+            TpApiError tpApiErr = TpApiError.TPAPI_NOERROR;
             Cursor saveCursor = this.Cursor;
 
             bOperationInProgress = true;
@@ -400,11 +400,11 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
 
             TpApi tpApi = new TpApi();
             tpApiErr = tpApi.TpApi_InitializeApi();
-            if (tpApiErr == TpApiError.TPAPI_ERROR_NONE)
+            if (tpApiErr == TpApiError.TPAPI_NOERROR)
             {
                 TpApiDevice tpDevice = null;
                 tpApiErr = OpenDevice(tpApi, ref tpDevice);
-                if (tpApiErr == TpApiError.TPAPI_ERROR_NONE)
+                if (tpApiErr == TpApiError.TPAPI_NOERROR)
                 {
                     lblStatus.Content = "Resetting Device...";
                     lblStatus.Dispatcher.Invoke(DispatcherPriority.Render, EmptyDelegate);
@@ -415,7 +415,7 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
             }
             tpApi.TpApi_TerminateAPI();
 
-            if (tpApiErr == TpApiError.TPAPI_ERROR_NONE)
+            if (tpApiErr == TpApiError.TPAPI_NOERROR)
             {
                 lblStatus.Content = "Device Reset Successful";
             }
