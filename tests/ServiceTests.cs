@@ -120,7 +120,7 @@ namespace VendorDeviceManager.Tests
                 DeviceManagerEventRequest removal = _Requests.Single(r => r.Item1 == MessageType.DeviceRemoval).Item3;
                 Assert.Equal("GR2-0001234", removal.Removal.SerialNumber);
                 Assert.Equal("127.0.0.1:4455", removal.Removal.DeviceUri);
-                Assert.Equal(1, _LinksClosed);
+                Assert.True(TestSupport.WaitFor(() => _LinksClosed == 1, 5000));
                 Assert.Throws<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient("127.0.0.1", 4455));
             }
             finally
