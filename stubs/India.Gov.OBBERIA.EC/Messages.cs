@@ -1,7 +1,6 @@
 // Stand-in for the enrolment client's messaging library, namespace India.Gov.OBBERIA.EC.Messages:
 // the messages that the VDM, its clients and the Device Manager exchange, their XML serialisation
 // and the one wire framing of a SocketMessage.
-using System;
 using System.IO;
 using System.Text;
 using System.Xml.Serialization;

@@ -4,7 +4,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using India.Gov.OBBERIA.EC.Messages;
 
 namespace India.Gov.OBBERIA.EC.SocketServer
