@@ -26,10 +26,10 @@ namespace VendorDeviceManager.Tests
 
         public DeviceFixture()
         {
-            DeviceManager.OnRequest += (type, request) => { if (type == MessageType.DeviceArrival) Arrivals.Add(request); };
+            DeviceManager.OnRequest += (type, request) => { if (type == MessageType.DeviceArrival) lock (Arrivals) Arrivals.Add(request); };
             DeviceManager.Start();
             Assert.True(Manager.HandshakeWithDeviceManager());
-            Assert.True(TestSupport.WaitFor(() => Arrivals.Count == 1, 5000));
+            Assert.True(TestSupport.WaitFor(() => { lock (Arrivals) return Arrivals.Count == 1; }, 5000));
             Client = new DeviceClient(Arrivals[0].Arrival.DeviceUri);
             Client.OnCaptureComplete += e => Interlocked.Increment(ref CaptureCompleteEvents);
         }

@@ -119,7 +119,7 @@ namespace VendorDeviceManager.Tests
             Assert.NotEqual(255, _Finished[100 * 1600 + 600]);
 
             // A cancelled preview ends with CSTATE_CANCELED.
-            Assert.Equal(TpApiError.TPAPI_NOERROR, _Device.StartPreview(TpApiDevice.eCaptureType.CTYPE_SLAP_LFOUR, 0, new Size(400, 375)));
+            Assert.Equal(TpApiError.TPAPI_NOERROR, _Device.StartPreview(TpApiDevice.eCaptureType.CTYPE_ROLL_RINDEX, 0, new Size(400, 375)));
             Assert.Equal(TpApiError.TPAPI_NOERROR, _Device.CaptureControl(TpApiDevice.eCapControl.CC_CANCEL_CAPTURE));
             Assert.Equal(1, Count(TpApiDevice.eCaptureState.CSTATE_CANCELED));
         }

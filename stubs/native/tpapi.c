@@ -288,7 +288,7 @@ int TP_GetDeviceUI(uint32_t hDev, int32_t uiType, s_442TriLED *ui)
     return NOERROR;
 }
 
-static int StartCapture(uint32_t hDev, int32_t capType, uint32_t capMode, uint32_t dfcMap,
+static int StartCapture(uint32_t hDev, int32_t capType, uint32_t capMode, uint32_t dfcMap, int dfc,
                         uint32_t w, uint32_t h, ImgCallBk callBack, void *context)
 {
     int r = CheckHandle(hDev), bits = 0;
@@ -296,9 +296,9 @@ static int StartCapture(uint32_t hDev, int32_t capType, uint32_t capMode, uint32
     if (r != NOERROR) return r;
     if (!TypeSupported(capType) || callBack == NULL || w == 0 || h == 0 || w > MAX_VIDEO_W || h > MAX_VIDEO_H)
         return PARAMETEROUTOFRANGE;
-    if (dfcMap == 0 || (dfcMap & ~AllowedFingers(capType)) != 0) return DFC_NONPERMISSABLE_FINGER_COMBINATION;
+    if (dfc && (dfcMap == 0 || (dfcMap & ~AllowedFingers(capType)) != 0)) return DFC_NONPERMISSABLE_FINGER_COMBINATION;
     for (m = dfcMap; m != 0; m &= m - 1) bits++;
-    if (bits > 4) return DFC_TOOMANYFINGERS;
+    if (dfc && bits > 4) return DFC_TOOMANYFINGERS;
     EndCapture(CC_CANCEL_CAPTURE); /* reaps a capture that has ended by itself */
     pthread_mutex_lock(&Lock);
     if (Capturing) { pthread_mutex_unlock(&Lock); return INVALIDSTATE; }
@@ -316,14 +316,14 @@ static int StartCapture(uint32_t hDev, int32_t capType, uint32_t capMode, uint32
 int TP_StartPreview(uint32_t hDev, int32_t capType, uint32_t capMode, uint16_t videoW, uint16_t videoH,
                     ImgCallBk callBack, void *context)
 {
-    return StartCapture(hDev, capType, capMode, AllowedFingers(capType), videoW, videoH, callBack, context);
+    return StartCapture(hDev, capType, capMode, AllowedFingers(capType), 0, videoW, videoH, callBack, context);
 }
 
 int TP_StartPreviewDFC(uint32_t hDev, int32_t capType, uint32_t capMode, uint32_t dfcMap, s_imgSize *videoSz,
                        ImgCallBk callBack, void *context)
 {
     if (videoSz == NULL) return ACCESSVIOLATION;
-    return StartCapture(hDev, capType, capMode, dfcMap, videoSz->x, videoSz->y, callBack, context);
+    return StartCapture(hDev, capType, capMode, dfcMap, 1, videoSz->x, videoSz->y, callBack, context);
 }
 
 int TP_CaptureControl(uint32_t hDev, int32_t capControl)
