@@ -79,8 +79,8 @@ namespace VendorDeviceManager.Tests
         {
             DeviceManagerEventRequestDevice device = _Fixture.Arrivals[0].Arrival;
             Assert.Equal(_Fixture.Manager._VDMName, device.VDMName);
-            Assert.Equal("GUARDIAN-R2", device.Model);
-            Assert.Equal("GR2-0001234", device.SerialNumber);
+            Assert.Equal("STANDIN-SLAP", device.Model);
+            Assert.Equal("SS-0001234", device.SerialNumber);
             Assert.Equal(System.Net.Dns.GetHostName(), device.HostName);
             Assert.Equal("127.0.0.1:4441", device.DeviceUri);
             using (new TcpClient("127.0.0.1", 4442)) { }

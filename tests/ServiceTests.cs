@@ -118,7 +118,7 @@ namespace VendorDeviceManager.Tests
                 StopService(lockFile);
 
                 DeviceManagerEventRequest removal = _Requests.Single(r => r.Item1 == MessageType.DeviceRemoval).Item3;
-                Assert.Equal("GR2-0001234", removal.Removal.SerialNumber);
+                Assert.Equal("SS-0001234", removal.Removal.SerialNumber);
                 Assert.Equal("127.0.0.1:4455", removal.Removal.DeviceUri);
                 Assert.True(TestSupport.WaitFor(() => _LinksClosed == 1, 5000));
                 Assert.Throws<System.Net.Sockets.SocketException>(() => new System.Net.Sockets.TcpClient("127.0.0.1", 4455));

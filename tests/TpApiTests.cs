@@ -58,12 +58,12 @@ namespace VendorDeviceManager.Tests
             TpApiDevice[] devList = new TpApiDevice[devCnt];
             Assert.Equal(TpApiError.TPAPI_NOERROR, _TpApi.TpApi_GetDeviceList(ref devCnt, ref devList));
             Assert.Equal(1u, devCnt);
-            Assert.Equal("LScan Guardian", new string(devList[0].GetRegDevInfo().device_name).TrimEnd('\0'));
+            Assert.Equal("LScan Stand-in", new string(devList[0].GetRegDevInfo().device_name).TrimEnd('\0'));
 
             TpApiDevice.s_devInfo info = new TpApiDevice.s_devInfo();
             Assert.Equal(TpApiError.TPAPI_NOERROR, _Device.GetDeviceInfo(ref info));
-            Assert.Equal("GUARDIAN-R2", new string(info.assy_model).TrimEnd('\0'));
-            Assert.Equal("GR2-0001234", new string(info.assy_sn).TrimEnd('\0'));
+            Assert.Equal("STANDIN-SLAP", new string(info.assy_model).TrimEnd('\0'));
+            Assert.Equal("SS-0001234", new string(info.assy_sn).TrimEnd('\0'));
             Assert.True(_Device.DeviceConnected());
 
             // A second open of the same scanner is refused while it is open.

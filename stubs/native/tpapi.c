@@ -36,7 +36,7 @@ typedef struct { uint32_t minimum, okay, good; } s_fngrThlds;
 typedef struct { int32_t led[13]; } s_442TriLED;
 typedef int (*ImgCallBk)(uint32_t hDev, int32_t capState, uint8_t *buf, uint16_t x, uint16_t y, int32_t capType);
 
-static const char *DeviceName = "LScan Guardian";
+static const char *DeviceName = "LScan Stand-in";
 static const uint32_t LibType = 1;
 
 static pthread_mutex_t Lock = PTHREAD_MUTEX_INITIALIZER;
@@ -183,8 +183,8 @@ int TP_GetDeviceList(uint32_t *pNumDev, s_regDevInfo *pList)
     {
         memset(pList, 0, sizeof(*pList));
         strcpy(pList->device_name, DeviceName);
-        strcpy(pList->assy_model, "GUARDIAN-R2");
-        strcpy(pList->assy_sn, "GR2-0001234");
+        strcpy(pList->assy_model, "STANDIN-SLAP");
+        strcpy(pList->assy_sn, "SS-0001234");
         pList->libType = LibType;
     }
     *pNumDev = 1;
@@ -220,8 +220,8 @@ int TP_GetDeviceInfo(uint32_t hDev, s_devInfo *info)
     if (r != NOERROR) return r;
     memset(info, 0, sizeof(*info));
     strcpy(info->assy_make, "ALTELIO");
-    strcpy(info->assy_model, "GUARDIAN-R2");
-    strcpy(info->assy_sn, "GR2-0001234");
+    strcpy(info->assy_model, "STANDIN-SLAP");
+    strcpy(info->assy_sn, "SS-0001234");
     strcpy(info->sw_version, "1.0.0");
     return NOERROR;
 }
