@@ -5,6 +5,7 @@ cd "$(dirname "$0")"
 dotnet build VendorDeviceManager.sln -c Release -nologo -v quiet || exit 1
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 mkdir -p tests/results
+rm -f tests/results/results.xml
 mono "$runner" tests/bin/Release/net48/VendorDeviceManager.Tests.dll -noshadow -xml tests/results/results.xml
 status=$?
 summary=$(grep -o '<assembly [^>]*>' tests/results/results.xml 2>/dev/null | head -n 1)

@@ -5,8 +5,11 @@ using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.ServiceProcess;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using ALTELIO.LScan.VDMService;
 using com.ALTELIO.VendorDeviceManager.LScan;
@@ -181,7 +184,7 @@ namespace VendorDeviceManager.Tests
         }
 
         [Fact]
-        public void HandshakeAnsweredWithoutConnectResponseIsRefused()
+        public void HandshakeUnansweredOrAnsweredWithoutConnectResponseIsRefused()
         {
             TestSupport.RunWithSettings(() =>
             {
@@ -197,7 +200,49 @@ namespace VendorDeviceManager.Tests
                 {
                     server.Stop();
                 }
+
+                // A listener on the port that takes the request and never answers.
+                TcpListener silent = new TcpListener(IPAddress.Loopback, 4456);
+                silent.Start();
+                try
+                {
+                    Task<bool> handshake = Task.Run(() => new VDMManager().HandshakeWithDeviceManager());
+                    Assert.True(handshake.Wait(60000));
+                    Assert.False(handshake.Result);
+                }
+                finally
+                {
+                    silent.Stop();
+                }
             }, "DMSocketPort", "4456", "InitializeSlap", "false");
+        }
+
+        [Fact]
+        public void ASecondManagerTellsTheDeviceOfTheFirstOverItsOwnLink()
+        {
+            TestSupport.RunWithSettings(() =>
+            {
+                DeviceManagerServer first = new DeviceManagerServer(4460);
+                first.Start();
+                VDMManager manager = new VDMManager();
+                Assert.True(manager.HandshakeWithDeviceManager());
+                first.Stop();
+
+                int arrivals = 0;
+                DeviceManagerServer second = new DeviceManagerServer(4460);
+                second.OnRequest += (type, request) => { if (type == MessageType.DeviceArrival) Interlocked.Increment(ref arrivals); };
+                second.Start();
+                try
+                {
+                    Assert.True(new VDMManager().HandshakeWithDeviceManager());
+                    Assert.True(TestSupport.WaitFor(() => arrivals == 1, 5000));
+                }
+                finally
+                {
+                    second.Stop();
+                    manager.Shutdown();
+                }
+            }, "DMSocketPort", "4460", "SlapXmlSocketServerPort", "4445", "SlapVideoSocketServerPort", "4446", "SlapSampleSocketServerPort", "4447");
         }
 
         [Fact]

@@ -70,7 +70,7 @@ namespace VendorDeviceManager.Tests
             Assert.NotEqual(TpApiError.TPAPI_NOERROR, devList[0].OpenDevice());
             Assert.Equal(TpApiError.TPAPI_NOERROR, _Device.CloseDevice());
             Assert.False(_Device.DeviceConnected());
-            Assert.Equal(TpApiError.TPAPI_DEVICEUNAVAILABLE, _Device.GetDeviceInfo(ref info));
+            Assert.Equal(TpApiError.TPAPI_INVALIDSTATE, _Device.GetDeviceInfo(ref info));
         }
 
         [Fact]

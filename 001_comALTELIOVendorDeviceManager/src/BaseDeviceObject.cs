@@ -463,7 +463,7 @@ namespace com.ALTELIO.VendorDeviceManager
                 response.Return = new BERReturn();
 
                 // Error if no frame available.
-                if (response.BiometricSample.Data == null)
+                if (response.BiometricSample.Data == null || response.BiometricSample.Data.Length == 0)
                 {
                     response.Return.ReturnValue = ReturnValueCode.Fail;
                     response.Return.FailureReason = FailureReasonCode.NoFrameAvailable;

@@ -144,6 +144,7 @@ namespace libMobileEyes.Net
     }
 
     public delegate void FrameCallBack(Bitmap frame, IrisCaptureState state);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate void DeviceChangedCallBack(RME_DeviceChangeEvent devChange);
 
 	public class libMobileEyes
@@ -254,9 +255,10 @@ namespace libMobileEyes.Net
             info.Model               = info2.Model;        
             info.SerialNumberMe      = info2.SerialNumberMe; 
             // Copies bytes up to the first zero, or all 16 if none is zero, and each byte becomes
-            // the char with the same code point. If the first byte is zero, the field is left as
-            // it was. Make, model and the old serial number are copied even when ret reports a
+            // the char with the same code point. If the first byte is zero, the field is left
+            // null. Make, model and the old serial number are copied even when ret reports a
             // failure.
+            info.SerialNumberMex = null;
             for (int i=0; i < info2.SerialNumberMex.Length; i++)
             {
                 if (info2.SerialNumberMex[i] == 0)
@@ -446,7 +448,7 @@ namespace libMobileEyes.Net
         /// <summary>
         /// Frames with a null buffer are dropped. The state is copied field by field into a managed
         /// struct and the pixel data into a managed array, so nothing handed on refers to native
-        /// memory after this returns. Each frame produces a new Bitmap that passes to the handler.
+        /// memory after this returns. Each frame handed to the handler is a new Bitmap.
         /// </summary>
         private unsafe void libFrameCallBack(byte* buffer, uint size, IrisCaptureState* state)
         {
@@ -466,13 +468,11 @@ namespace libMobileEyes.Net
                     bufData[i] = buffer[i];
                 }
 
-                Bitmap bmp = new Bitmap(new MemoryStream(bufData));
-
                 // frameCallBack is set only by RME_StartCapture and stays set afterwards. Frames
-                // arriving before the first capture are decoded and then dropped, and later frames
-                // still go to the last handler given.
+                // arriving before the first capture are dropped undecoded, and later frames still
+                // go to the last handler given.
                 if (frameCallBack != null)
-                    frameCallBack(bmp, managedCaptureState);
+                    frameCallBack(new Bitmap(new MemoryStream(bufData)), managedCaptureState);
             }            
         }
 

@@ -392,7 +392,8 @@ namespace TPAPI.NetWrapper
         #endregion DllImports
 
         /// <summary>
-        /// Stays INVALID_HANDLE until TP_OpenDevice writes a handle through the ref argument.
+        /// Stays INVALID_HANDLE until TP_OpenDevice writes a handle through the ref argument, and
+        /// is INVALID_HANDLE again once CloseDevice has closed the device.
         /// </summary>
         private uint m_hDev = INVALID_HANDLE;
         /// <summary>
@@ -429,9 +430,11 @@ namespace TPAPI.NetWrapper
 
         public TpApiError CloseDevice()
         {
-            // Nothing here sets m_hDev back to INVALID_HANDLE after the device closes.
             if (m_hDev == INVALID_HANDLE) return TpApiError.TPAPI_INVALIDSTATE;
-            return (TpApiError)TP_CloseDevice(m_hDev);
+            TpApiError r = (TpApiError)TP_CloseDevice(m_hDev);
+            if (r == TpApiError.TPAPI_NOERROR)
+                m_hDev = INVALID_HANDLE;
+            return r;
         }
 
         public TpApiError IsCaptureTypeSupported(eCaptureType capType, ref bool isSupported)

@@ -240,13 +240,13 @@ namespace India.Gov.OBBERIA.EC.Messages
         }
 
         /// <summary>
-        /// Reads the next message; null when the peer has closed the connection.
+        /// Reads the next message; null when the peer, or this side, has closed the connection.
         /// </summary>
         public static SocketMessage Read(Stream stream)
         {
-            BinaryReader reader = new BinaryReader(stream, Encoding.UTF8);
             try
             {
+                BinaryReader reader = new BinaryReader(stream, Encoding.UTF8);
                 SocketMessage message = new SocketMessage();
                 message.IsRequest = reader.ReadBoolean();
                 message.MessageType = (MessageType)reader.ReadInt32();
@@ -259,6 +259,11 @@ namespace India.Gov.OBBERIA.EC.Messages
             }
             catch (EndOfStreamException)
             {
+                return null;
+            }
+            catch (System.ArgumentException)
+            {
+                // The stream was closed on this side: it is no longer readable.
                 return null;
             }
         }

@@ -20,6 +20,10 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
     public class VDMManager
     {
         private const string _TraceCategoryName = "VDM";
+        /// <summary>
+        /// Milliseconds to wait for the Device Manager's answer to a handshake.
+        /// </summary>
+        private const int _HandshakeTimeout = 3000;
                 
         public string _VDMName;
         public string _VDMVersion;
@@ -35,6 +39,10 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
             get { return l; }
             set { l = value; }
         }
+        /// <summary>
+        /// The manager whose handlers the static device raises its arrival and removal requests to.
+        /// </summary>
+        private static VDMManager _SlapDeviceManager;
 
         private ManualResetEvent _ThreadNotifyingEvent = new ManualResetEvent(false);
         private DeviceManagerSocketAgent _DMSocketAgent = null;
@@ -66,6 +74,8 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
             // flag keeps its previous value and only the failure is logged.
             if (!ipAddr.Equals(new IPAddress(0)))
             {
+                if (_DMSocketAgent != null)
+                    _DMSocketAgent.Disconnect();
                 _DMSocketAgent = new DeviceManagerSocketAgent(ipAddr.ToString(), GetPortNumbers());               
                 _DMSocketAgent.OnHandshakeEventResponse += new Delegates.DeviceManagerEventResponseHandler(DMSocketAgent_OnHandshakeEventResponse);                
                 
@@ -74,10 +84,10 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
                 // flag.
                 _ThreadNotifyingEvent.Reset();
                 ThreadPool.QueueUserWorkItem(new WaitCallback(SendHandshakeSignal));
-                // Blocks until the handshake callback or the send failure path sets the event;
-                // neither sets it if the send succeeds but no reply ever comes, so this wait has
-                // no timeout.
-                _ThreadNotifyingEvent.WaitOne();
+                // Blocks until the handshake callback or the send failure path sets the event; if
+                // the send succeeds but no reply comes in time, the unanswered link is closed.
+                if (!_ThreadNotifyingEvent.WaitOne(_HandshakeTimeout))
+                    _DMSocketAgent.Disconnect();
             }    
             
             if (_IsConnectedToDeviceManager == false)
@@ -122,6 +132,16 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
                     // must be wired again before DeviceArrival fires a request on it.
                     _DMSocketAgent.OnDeviceArrivalEventResponse += new Delegates.DeviceManagerEventResponseHandler(DMSocketAgent_OnDeviceArrivalEventResponse);
                     _DMSocketAgent.OnDeviceRemovalEventResponse += new Delegates.DeviceManagerEventResponseHandler(DMSocketAgent_OnDeviceRemovalEventResponse);
+                    // The device's requests move from the manager that last took them to this one,
+                    // so they go out on this manager's link.
+                    if (_SlapDeviceManager != null)
+                    {
+                        SlapDevice.OnDeviceArrivalEventRequest -= new DeviceArrivalEventRequestHandler(_SlapDeviceManager.SlapDevice_OnDeviceArrivalEventRequest);
+                        SlapDevice.OnDeviceRemovalEventRequest -= new DeviceRemovalEventRequestHandler(_SlapDeviceManager.SlapDevice_OnDeviceRemovalEventRequest);
+                    }
+                    SlapDevice.OnDeviceArrivalEventRequest += new DeviceArrivalEventRequestHandler(SlapDevice_OnDeviceArrivalEventRequest);
+                    SlapDevice.OnDeviceRemovalEventRequest += new DeviceRemovalEventRequestHandler(SlapDevice_OnDeviceRemovalEventRequest);
+                    _SlapDeviceManager = this;
                     SlapDevice.DeviceArrival();
                 }
             }                        
@@ -153,6 +173,7 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
                 SlapDevice = new LScanDeviceObject();
                 SlapDevice.OnDeviceArrivalEventRequest += new DeviceArrivalEventRequestHandler(SlapDevice_OnDeviceArrivalEventRequest);
                 SlapDevice.OnDeviceRemovalEventRequest += new DeviceRemovalEventRequestHandler(SlapDevice_OnDeviceRemovalEventRequest);
+                _SlapDeviceManager = this;
                 SlapDevice.Initialize();
             }            
         }
@@ -349,8 +370,10 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
             // One request object is reused for every ping; only the RequestId changes each round
             // so each reply can be matched to its send.
             pingReq.Ping = new DeviceManagerEventRequestPing() { VDMName = _VDMName };
+            // The loop ends once a later handshake has replaced the agent it started on.
+            DeviceManagerSocketAgent pingAgent = _DMSocketAgent;
 
-            while (!_Shutdown)
+            while (!_Shutdown && pingAgent == _DMSocketAgent)
             {
                 pingReq.RequestId = Guid.NewGuid().ToString();                
                 SocketMessage sckMsg = new SocketMessage() 

@@ -117,6 +117,10 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
             if (cfg != null)
             {
                 AppSettingsSection settingsSection = cfg.AppSettings;
+                // A key missing from the file is added, so that its value is saved too.
+                foreach (string key in new string[] { "SlapXmlSocketServerPort", "SlapVideoSocketServerPort", "SlapSampleSocketServerPort", "DMSocketPort", "SlapVideoSize" })
+                    if (settingsSection.Settings[key] == null)
+                        settingsSection.Settings.Add(key, "");
                 
                 settingsSection.Settings["SlapXmlSocketServerPort"].Value = this.txtBoxXmlPort.Text;
                 settingsSection.Settings["SlapVideoSocketServerPort"].Value = this.txtBoxVideoPort.Text;
@@ -178,9 +182,18 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
             {
                 // Start is called only from Stopped and Stop only from Running; in any pending
                 // state the click does nothing, and the poller reports the outcome later.
-                if (vdmService.Status == ServiceControllerStatus.Stopped)
+                try
                 {
-                    vdmService.Start();
+                    if (vdmService.Status == ServiceControllerStatus.Stopped)
+                    {
+                        vdmService.Start();
+                    }
+                }
+                catch (InvalidOperationException)
+                {
+                    // No rights to control services, or the service is disabled.
+                    lblStatus.Content = "VDM Start Failed";
+                    setButtons(true);
                 }
             }
         }
@@ -189,9 +202,17 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
         {
             if (vdmService != null)
             {
-                if (vdmService.Status == ServiceControllerStatus.Running)
+                try
                 {
-                    vdmService.Stop();
+                    if (vdmService.Status == ServiceControllerStatus.Running)
+                    {
+                        vdmService.Stop();
+                    }
+                }
+                catch (InvalidOperationException)
+                {
+                    lblStatus.Content = "VDM Stop Failed";
+                    setButtons(true);
                 }
             }
         }
@@ -313,7 +334,7 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
             this.Cursor = saveCursor;
             
             // Buttons stay disabled afterwards; the poller re-enables them once the status reaches
-            // Running.
+            // Running, or finds the service still stopped.
             bOperationInProgress = false;
         }
 
@@ -487,13 +508,18 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
 
         private void lookForLScanVDM()
         {
+            // A poll queued before the window closed finds the tray icon gone, and does nothing.
+            if (bExiting)
+                return;
+
             // Look to see if the service is avaialble and/or running
             lookForService();
 
             if (vdmService != null)
             {
                 // bVdmActive records the last reported state, so the label and buttons update only
-                // on a Running/Stopped edge, not on every poll.
+                // on a Running/Stopped edge, or when a start left the service stopped with the
+                // buttons disabled, not on every poll.
                 if ((vdmService.Status == ServiceControllerStatus.Running) && (bVdmActive == false))
                 {
                     bVdmActive = true;
@@ -501,7 +527,7 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
                     lblStatus.Dispatcher.Invoke(DispatcherPriority.Render, EmptyDelegate);
                     setButtons(true);
                 }
-                else if ((vdmService.Status == ServiceControllerStatus.Stopped) && (bVdmActive == true))
+                else if ((vdmService.Status == ServiceControllerStatus.Stopped) && ((bVdmActive == true) || (btnStart.IsEnabled == false)))
                 {
                     bVdmActive = false;
                     lblStatus.Content = "VDM Stopped";
