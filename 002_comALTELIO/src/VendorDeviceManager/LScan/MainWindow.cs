@@ -211,6 +211,7 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
                 }
                 catch (InvalidOperationException)
                 {
+                    // No rights to control services.
                     lblStatus.Content = "VDM Stop Failed";
                     setButtons(true);
                 }
@@ -333,8 +334,8 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
 
             this.Cursor = saveCursor;
             
-            // Buttons stay disabled afterwards; the poller re-enables them once the status reaches
-            // Running, or finds the service still stopped.
+            // Unless the start failed at once, buttons stay disabled afterwards; the poller
+            // re-enables them once the status reaches Running, or finds the service still stopped.
             bOperationInProgress = false;
         }
 
@@ -347,7 +348,8 @@ namespace com.ALTELIO.VendorDeviceManager.LScan
             lblStatus.Dispatcher.Invoke(DispatcherPriority.Render, EmptyDelegate);
             stopVDM();
 
-            // As with Start, the buttons come back only when the poller sees the service Stopped.
+            // Unless the stop failed at once, the buttons come back only when the poller sees the
+            // service Stopped.
             bOperationInProgress = false;
         }
 
